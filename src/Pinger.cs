@@ -54,7 +54,7 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
         /// <summary>
         /// Object used to manage ping optiosn such as ttl
         /// </summary>
-        private readonly PingOptions pingOptions = new PingOptions(600, false);
+        private readonly PingOptions pingOptions = new PingOptions(255, false);
 
         /// <summary>
         /// Object that contain asset to ping
