@@ -136,9 +136,11 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
                 }
                 
                 // Released before raising the event, so a handler can start the next check with
-                // SendAsync without blocking on itself.
+                // SendAsync without blocking on itself. The status is read first, because a
+                // waiting SendAsync resets it as soon as the semaphore is released.
+                var status = receivedStatus;
                 semaphoreObject.Release();
-                StatusRetrieved?.Invoke(receivedStatus, assetToPing);
+                StatusRetrieved?.Invoke(status, assetToPing);
             });
         }
 

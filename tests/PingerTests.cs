@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
@@ -92,6 +93,28 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
             Assert.Equal(new[] { PingerStatus.Up, PingerStatus.Down }, statuses);
             Assert.Equal(4, lines.Length);
             Assert.All(lines.Skip(1), l => Assert.EndsWith("with address  status Down - Actual Received: TimedOut", l));
+        }
+
+        /// <summary>
+        /// Checks started from two threads at once run one at a time, and each is reported Up
+        /// </summary>
+        [Fact]
+        public void OverlappingChecksAreEachReportedUp()
+        {
+            using (var pinger = new Pinger(IPAddress.Loopback, new Asset { Uid = "overlapping" }))
+            {
+                var statuses = new BlockingCollection<PingerStatus>();
+                pinger.StatusRetrieved += (status, reported) => statuses.Add(status);
+                for (var round = 0; round < 20; round++)
+                {
+                    Parallel.Invoke(pinger.SendAsync, pinger.SendAsync);
+                    for (var call = 0; call < 2; call++)
+                    {
+                        Assert.True(statuses.TryTake(out var status, waitLimit));
+                        Assert.Equal(PingerStatus.Up, status);
+                    }
+                }
+            }
         }
 
         /// <summary>
