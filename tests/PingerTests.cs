@@ -23,11 +23,13 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
         private static readonly TimeSpan waitLimit = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// Check the asset on loopback; the handler may start more checks. Returns the debug lines of the asset
+        /// Check the asset on loopback; the handler, if any, may start more checks. Returns the statuses
+        /// retrieved and the debug lines of the asset
         /// </summary>
-        private static string[] Check(Asset asset, int results, Action<Pinger, PingerStatus> handler)
+        private static (PingerStatus[] Statuses, string[] Lines) Check(Asset asset, int results, Action<Pinger, PingerStatus> handler)
         {
             var output = new StringWriter();
+            var taken = new PingerStatus[results];
             var console = Console.Out;
             Console.SetOut(output);
             try
@@ -39,12 +41,12 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
                     {
                         Assert.Same(asset, reported);
                         statuses.Add(status);
-                        handler(pinger, status);
+                        handler?.Invoke(pinger, status);
                     };
                     pinger.SendAsync();
                     for (var i = 0; i < results; i++)
                     {
-                        Assert.True(statuses.TryTake(out _, waitLimit));
+                        Assert.True(statuses.TryTake(out taken[i], waitLimit));
                     }
                 }
             }
@@ -52,7 +54,7 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
             {
                 Console.SetOut(console);
             }
-            return output.ToString().Split('\n').Where(l => l.Contains($"uid {asset.Uid} ")).Select(l => l.TrimEnd()).ToArray();
+            return (taken, output.ToString().Split('\n').Where(l => l.Contains($"uid {asset.Uid} ")).Select(l => l.TrimEnd()).ToArray());
         }
 
         /// <summary>
@@ -63,11 +65,10 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
         {
             var asset = new Asset { Uid = "loopback-up" };
             asset.Parameters.Add(new AssetParameter { Name = "IP_ADDRESS", Value = "127.0.0.1" });
-            var status = PingerStatus.None;
+            var (statuses, lines) = Check(asset, 1, null);
 
-            var line = Assert.Single(Check(asset, 1, (pinger, retrieved) => status = retrieved));
-
-            Assert.Equal(PingerStatus.Up, status);
+            var line = Assert.Single(lines);
+            Assert.Equal(new[] { PingerStatus.Up }, statuses);
             Assert.Contains(" DEBUG ", line);
             Assert.EndsWith("uid loopback-up with address 127.0.0.1 status Up - Actual Received: Success", line);
         }
@@ -78,11 +79,8 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
         [Fact]
         public void HandlerStartsFreshCheckThatIsDown()
         {
-            var statuses = new ConcurrentQueue<PingerStatus>();
-
-            var lines = Check(new Asset { Uid = "silent-down" }, 2, (pinger, status) =>
+            var (statuses, lines) = Check(new Asset { Uid = "silent-down" }, 2, (pinger, status) =>
             {
-                statuses.Enqueue(status);
                 if (status == PingerStatus.Up)
                 {
                     pinger.IpAddress = IPAddress.Parse("127.0.0.2");
