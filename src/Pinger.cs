@@ -117,15 +117,26 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
 
             Task.Factory.StartNew(() =>
             {
-                // Stops on the first Up, or after three Down replies, counted only in the
-                // callback. Worst case is roughly 3 × (4 s timeout + 1 s pause) = 15 s before
-                // StatusRetrieved fires.
+                // Stops on the first Up, or after three Down replies, counted in the callback or
+                // for a send that throws. Worst case is roughly 3 × (4 s timeout + 1 s pause) = 15 s
+                // before StatusRetrieved fires.
                 while (receivedStatus != PingerStatus.Up && currentStateCounterDown < checkStateCounter)
                 {
-                    pingSender.SendAsync(IpAddress, timeout, bufferToSend, pingOptions, assetToPing);
+                    try
+                    {
+                        pingSender.SendAsync(IpAddress, timeout, bufferToSend, pingOptions, assetToPing);
+                    }
+                    catch (Exception)
+                    {
+                        // A send that throws, such as to 0.0.0.0, gets no callback, so it is a
+                        // failed try here, and the check still ends and releases its semaphore.
+                        receivedStatus = PingerStatus.Down;
+                        currentStateCounterDown++;
+                        semaphoreObjectToReping.Release();
+                    }
                     // The reply semaphore starts at zero, so each try blocks here until
-                    // PingCompletedCallback releases it, which keeps at most one ping outstanding
-                    // on pingSender.
+                    // PingCompletedCallback or the catch above releases it, which keeps at most one
+                    // ping outstanding on pingSender.
                     semaphoreObjectToReping.WaitOne();
                     if (receivedStatus != PingerStatus.Up)
                     {

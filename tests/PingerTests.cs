@@ -74,21 +74,22 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Tests
         }
 
         /// <summary>
-        /// A handler starts the next check itself, and it is reported Down after three fresh tries
+        /// A handler starts the next check itself: an address whose send throws is reported Down,
+        /// and so is the silent one after three fresh tries
         /// </summary>
         [Fact]
         public void HandlerStartsFreshCheckThatIsDown()
         {
-            var (statuses, lines) = Check(new Asset { Uid = "silent-down" }, 2, (pinger, status) =>
+            var (statuses, lines) = Check(new Asset { Uid = "silent-down" }, 3, (pinger, status) =>
             {
-                if (status == PingerStatus.Up)
+                if (status == PingerStatus.Up || pinger.IpAddress.Equals(IPAddress.Any))
                 {
-                    pinger.IpAddress = IPAddress.Parse("127.0.0.2");
+                    pinger.IpAddress = status == PingerStatus.Up ? IPAddress.Any : IPAddress.Parse("127.0.0.2");
                     pinger.SendAsync();
                 }
             });
 
-            Assert.Equal(new[] { PingerStatus.Up, PingerStatus.Down }, statuses);
+            Assert.Equal(new[] { PingerStatus.Up, PingerStatus.Down, PingerStatus.Down }, statuses);
             Assert.Equal(4, lines.Length);
             Assert.All(lines.Skip(1), l => Assert.EndsWith("with address  status Down - Actual Received: TimedOut", l));
         }
